@@ -891,7 +891,7 @@ public sealed partial class PipelineGenerator
 
         azCommands.Add(string.Empty);
         azCommands.Add("# Create the pipeline from the YAML file");
-        azCommands.Add($"az pipelines create --name {ShellQuote(ProjectName + " database")} --yml-path {ShellQuote("azure-pipelines.yml")} --repository {ShellQuote("<repository>")} --repository-type tfsgit --branch {ShellQuote(options.DefaultBranch ?? "main")} --skip-first-run true");
+        azCommands.Add($"az pipelines create --name {ShellQuote(ProjectName + " database")} --yml-path {ShellQuote("azure-pipelines.yml")} --repository {ShellQuote("<repository>")} --repository-type tfsgit --branch {ShellQuote(string.IsNullOrWhiteSpace(options.DefaultBranch) ? "main" : options.DefaultBranch.Trim())} --skip-first-run true");
 
         return Fill(LoadTemplate("PIPELINE-SETUP.md"), new Dictionary<string, string>
         {
