@@ -517,7 +517,7 @@ public sealed partial class PipelineGenerator
             string.Empty,
             "# Deploy to a throwaway SQL Server container before touching real environments.",
             "# Deploying twice proves that post-deployment scripts can run repeatedly.",
-            "# Guide: https://docs.example/azure-devops-pipelines.md#validate-in-a-throwaway-sql-server-container",
+            "# Guide: " + DocsUrl + "#validate-in-a-throwaway-sql-server-container",
             "- stage: Validate",
             "  displayName: Validate in SQL Server container",
             "  dependsOn: Build",
@@ -582,7 +582,7 @@ public sealed partial class PipelineGenerator
         {
             case PipelineAuthentication.AccessToken:
                 authArguments.Add("# Passwordless: a Microsoft Entra token for the service connection identity");
-                authArguments.Add("# Guide: https://docs.example/azure-devops-pipelines.md#passwordless-access-to-azure-sql");
+                authArguments.Add("# Guide: " + DocsUrl + "#passwordless-access-to-azure-sql");
                 authArguments.Add("$token = az account get-access-token --resource https://database.windows.net/ --query accessToken --output tsv");
                 authArguments.Add("if ($LASTEXITCODE -ne 0 -or -not $token) { throw 'Unable to get an access token for Azure SQL' }");
                 authArguments.Add("Write-Host \"##vso[task.setsecret]$token\"");
@@ -662,7 +662,7 @@ public sealed partial class PipelineGenerator
                 "# firewall rule for this agent only, and ALWAYS remove it again (last step).",
                 "# Requires public network access on the server and permission for the service",
                 "# connection identity to change firewall rules (for example SQL Server Contributor).",
-                "# Guide: https://docs.example/azure-devops-pipelines.md#firewall-issues-on-microsoft-hosted-agents",
+                "# Guide: " + DocsUrl + "#firewall-issues-on-microsoft-hosted-agents",
                 "- task: AzureCLI@2",
                 "  displayName: Open temporary firewall rule for the agent IP",
                 "  inputs:",
@@ -691,7 +691,7 @@ public sealed partial class PipelineGenerator
             [
                 "# Private network: the agent (Managed DevOps Pool or self-hosted agent in a VNet)",
                 "# reaches the database through a private endpoint, no firewall rule is needed.",
-                "# Guide: https://docs.example/azure-devops-pipelines.md#firewall-issues-on-microsoft-hosted-agents",
+                "# Guide: " + DocsUrl + "#firewall-issues-on-microsoft-hosted-agents",
             ];
 
             return "\n" + Indent(2, lines) + "\n";
