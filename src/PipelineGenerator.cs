@@ -475,7 +475,7 @@ public sealed partial class PipelineGenerator
             ["BuildPool"] = buildPool,
             ["BuildSteps"] = RenderBuildSteps(),
             ["ValidateStage"] = options.IncludeContainerValidation ? RenderValidateStage(sqlCmdVariables) : string.Empty,
-            ["PublishProfilePattern"] = options.UsePublishProfiles ? "**/*.publish.xml" : string.Empty,
+            ["PublishProfilePattern"] = options.UsePublishProfiles ? "**/*" + PublishProfileSuffix : string.Empty,
             ["EnvironmentStages"] = deployments.ToString().TrimEnd('\r', '\n').Replace("\r\n", "\n", StringComparison.Ordinal),
         });
     }
