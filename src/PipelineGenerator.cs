@@ -287,14 +287,14 @@ public sealed partial class PipelineGenerator
 
     private List<EnvironmentInfo> GetEnvironments()
     {
-        var names = (options.Environments ?? [])
+        var environments = (options.Environments ?? [])
             .Where(e => e is not null && !string.IsNullOrWhiteSpace(e.Name))
             .ToList();
-        if (names.Count == 0)
+        if (environments.Count == 0)
         {
             // An empty or all-blank environment list falls back to a dev and prod pair, so there
             // is always at least one deployment stage.
-            names = [PipelineEnvironment.Create("dev"), PipelineEnvironment.Create("prod")];
+            environments = [PipelineEnvironment.Create("dev"), PipelineEnvironment.Create("prod")];
         }
 
         // Existing publish profiles are located by suffix, so idempotent runs link the
@@ -311,7 +311,7 @@ public sealed partial class PipelineGenerator
         // Deterministic assignment order, independent of the order the environments are given
         var assignOrder = new List<(string Name, string StageName, bool PlanBeforeDeploy)>();
         var usedStageNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var environment in names)
+        foreach (var environment in environments)
         {
             var name = environment.Name.Trim();
             var stageName = ToStageName(name);
