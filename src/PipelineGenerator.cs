@@ -570,7 +570,7 @@ public sealed partial class PipelineGenerator
     private string RenderSqlPackageSteps(List<KeyValuePair<string, string>> sqlCmdVariables)
     {
         var requiredVariables = new List<string>();
-        var macros = new List<string>();
+        var envMappings = new List<string>();
         var authArguments = new List<string>();
 
         if (UsesTemporaryFirewallRule)
@@ -591,8 +591,8 @@ public sealed partial class PipelineGenerator
             case PipelineAuthentication.SqlPassword:
                 requiredVariables.Add("SqlUserName     - SQL authentication user");
                 requiredVariables.Add("SqlPassword     - SQL authentication password (mark as secret!)");
-                macros.Add("SQL_USER: $(SqlUserName)");
-                macros.Add("SQL_PASSWORD: $(SqlPassword)");
+                envMappings.Add("SQL_USER: $(SqlUserName)");
+                envMappings.Add("SQL_PASSWORD: $(SqlPassword)");
                 authArguments.Add("# SQL authentication - consider passwordless access with workload identity federation");
                 authArguments.Add("$arguments += \"/TargetUser:$env:SQL_USER\"");
                 authArguments.Add("$arguments += \"/TargetPassword:$env:SQL_PASSWORD\"");
@@ -622,7 +622,7 @@ public sealed partial class PipelineGenerator
 
             // Only real environment variables can be referenced from a PowerShell script,
             // variable group macros are passed to the script as environment variables.
-            macros.Add($"SQLCMD_{v.Key}: $({v.Key})");
+            envMappings.Add($"SQLCMD_{v.Key}: $({v.Key})");
             // The double braces produce the PowerShell form "${env:SQLCMD_<name>}" in the output.
             // The key already matched the safe name pattern, so it is valid inside that braced
             // reference.
@@ -648,7 +648,7 @@ public sealed partial class PipelineGenerator
             ["RunStepHeader"] = runStepHeader,
             ["AuthArguments"] = authArguments.Count > 0 ? Indent(8, authArguments.ToArray()) + "\n" : string.Empty,
             ["SqlCmdArguments"] = sqlCmdArguments.Count > 0 ? Indent(8, sqlCmdArguments.ToArray()) + "\n" : string.Empty,
-            ["EnvMappings"] = macros.Count > 0 ? Indent(6, macros.ToArray()) + "\n" : string.Empty,
+            ["EnvMappings"] = envMappings.Count > 0 ? Indent(6, envMappings.ToArray()) + "\n" : string.Empty,
         });
     }
 
