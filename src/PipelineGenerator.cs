@@ -32,7 +32,7 @@ public sealed partial class PipelineGenerator
     /// <summary>
     /// Reads the name and value of each SQLCMD variable declared in the model of a .dacpac.
     /// </summary>
-    public static IReadOnlyList<KeyValuePair<string, string>> ReadSqlCmdVariables(string dacpacPath)
+    public static IReadOnlyList<KeyValuePair<string, string>> ReadSqlCmdVariables(string? dacpacPath)
     {
         var variables = new List<KeyValuePair<string, string>>();
         // A missing path or file yields an empty list, and the pipeline is then generated without
@@ -262,7 +262,7 @@ public sealed partial class PipelineGenerator
     private string Combine(string relativePath) =>
         Path.Combine(OutputRoot, relativePath.Replace('/', Path.DirectorySeparatorChar));
 
-    private string ProjectName => Path.GetFileNameWithoutExtension(options.ProjectFilePath)!;
+    private string ProjectName => Path.GetFileNameWithoutExtension(options.ProjectFilePath);
 
     private string ProjectDirectory => Path.GetDirectoryName(Path.GetFullPath(options.ProjectFilePath))!;
 
